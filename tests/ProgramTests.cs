@@ -99,6 +99,16 @@ namespace HD1Uninstaller.Tests
             Assert.Equal(new[] { "fu64 /silent" }, Log());
         }
 
+        [Fact]
+        public void PostsEachStep()
+        {
+            SetValue(HD1Key, "DisplayVersion", "1.0");
+            Assert.Equal(new[] { "Saying hello to family updater", "Removing HD1", "Removing index", "Killing updater", "Uninstalling updater" }, Run());
+
+            Registry.LocalMachine.DeleteSubKeyTree(HD1Key);
+            Assert.Equal(new[] { "Saying hello to family updater", "Killing updater", "Uninstalling updater" }, Run());
+        }
+
         static void SetValue(string keyPath, string name, object value)
         {
             RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath);

@@ -95,6 +95,7 @@ namespace HD1Uninstaller
         }
         private static void Post(string mesage)
         {
+            Console.WriteLine(mesage);
         }
 
         private static void RemoveData(string[] dirs)
