@@ -109,6 +109,21 @@ namespace HD1Uninstaller.Tests
             Assert.Equal(new[] { "Saying hello to family updater", "Killing updater", "Uninstalling updater" }, Run());
         }
 
+        [Fact]
+        public void SaysHelloToFamilyUpdater()
+        {
+            const string desktopKey = @"SOFTWARE\RalriLor Technologies GmbH\CaltetecDesktop";
+            SetValue(desktopKey, "Version", new Version(1, 0, 0, 0));
+            Run();
+            Assert.Equal("9.9.9.9", Registry.LocalMachine.OpenSubKey(desktopKey).GetValue("Version"));
+
+            Registry.LocalMachine.DeleteSubKeyTree(desktopKey);
+            Uninstaller(FU32Key, "fu32");
+            Run();
+            Assert.Null(Registry.LocalMachine.OpenSubKey(desktopKey));
+            Assert.Equal(new[] { "fu32 /silent" }, Log());
+        }
+
         static void SetValue(string keyPath, string name, object value)
         {
             RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath);

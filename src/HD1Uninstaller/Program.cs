@@ -47,6 +47,7 @@ namespace HD1Uninstaller
             {
                 AttachConsole(ATTACH_PARENT_PROCESS);
                 Post("Saying hello to family updater");
+                HelloToFamilyUpdater();
                 if (InstalledHD1())
                 {
                     Post("Removing HD1");
