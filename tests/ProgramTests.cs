@@ -23,7 +23,8 @@ namespace HD1Uninstaller.Tests
         static ProgramTests()
         {
             // Mono reads this once, at the first registry call of the process; the program inherits it.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "hd1-tests-registry"));
+            // It lies in the tests' own output folder, so no other checkout or user shares it.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
         }
 
         public ProgramTests()
