@@ -175,10 +175,10 @@ namespace HD1Uninstaller
                 RegistryKey regitry;
                 regitry = Registry.LocalMachine.OpenSubKey(keysPath);
                 if (regitry == null) return;
-                string path32 = regitry.GetValue("UninstallString", "").ToString();
+                string uninstallString = regitry.GetValue("UninstallString", "").ToString();
                 regitry.Close();
-                if (string.IsNullOrEmpty(path32)) return;
-                Process process = Process.Start(path32, "/silent");
+                if (string.IsNullOrEmpty(uninstallString)) return;
+                Process process = Process.Start(uninstallString, "/silent");
                 if (process == null) return;
                 process.WaitForExit();
             }
